@@ -1,0 +1,7 @@
+namespace PriroRia.Data
+{
+    public class InformationMessage
+    {
+        public string Message { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace PriroRia.Services
+{
+    public enum ButlerState
+    {
+        Uninitialised,
+        Starting,
+        Initialized,
+        ExecutingJob,
+        Running,
+        Error
+    }
+}

@@ -1,0 +1,9 @@
+namespace PriroRia.Data
+{
+    public interface IJobDescription
+    {
+        string Name { get; }
+
+        string WorkflowData { get; }
+    }
+}
