@@ -2,7 +2,7 @@ using ALNEVIO.JaldaVia.Framework.Infrastructure;
 using ALNEVIO.JaldaVia.Framework.Infrastructure.Threading;
 using PriroRia.Data;
 using PriroRia.Services;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.Win32;
 
 namespace PriroRia.Services

@@ -8,7 +8,7 @@ using ALNEVIO.JaldaVia.Framework.Workflow;
 using ALNEVIO.JaldaVia.Framework.Workflow.ComponentModel;
 using PriroRia.Data;
 using PriroRia.Services;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Net;
 using System.Reflection;
