@@ -56,5 +56,11 @@ namespace ALNEVIO.JaldaVia.Butler.Tests
             Assert.Equal("5", (string)job["Status"]);
             Assert.Contains("the script broke", (string)job["ErrorMessage"]);
         }
+
+        [Fact]
+        public void PythonHost_ExecuteStatements_RunsTheGivenStatements()
+        {
+            Assert.Equal(42, new ALNEVIO.JaldaVia.Framework.Scripting.PythonHost().ExecuteStatements("x = 6\nx * 7"));
+        }
     }
 }

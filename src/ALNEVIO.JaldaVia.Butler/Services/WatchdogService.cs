@@ -74,6 +74,7 @@ namespace ALNEVIO.JaldaVia.Butler.Services
                             {
                                 _log.Information(message: "Process not repsonding");
                                 CloseAllActiveProcesses();
+                                _timesNotResponded = 0;
                             }
                             break;
 

@@ -75,7 +75,6 @@ namespace ALNEVIO.JaldaVia.Framework.Scripting
 
         public object ExecuteStatements(string expression)
         {
-            expression = _script;
             ScriptScope scope = _python.CreateScope();
 
             ScriptSource script = _python.CreateScriptSourceFromString(expression);
