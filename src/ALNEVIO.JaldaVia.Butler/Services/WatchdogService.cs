@@ -144,9 +144,9 @@ namespace ALNEVIO.JaldaVia.Butler.Services
                     {
                         process.Kill();
                     }
-                    catch (Exception _)
+                    catch (Exception e)
                     {
-                        _log.Information(message: _.Message);
+                        _log.Information(message: e.Message);
                     }
                 }
             }

@@ -78,10 +78,10 @@ namespace PriroRia.Services
             if (!settings.InstanceID.HasValue)
                 return CreateAndRegisterButlerInstance();
 
-            var task = dataService.ExecuteWebhook(dataService.BuildWebhookBody("0e7e94a8-8671-4639-a9ec-87c806e315a4",
+            var response = dataService.ExecuteWebhook(dataService.BuildWebhookBody("0e7e94a8-8671-4639-a9ec-87c806e315a4",
                 new JSONParameter() { Name = "id", Value = settings.InstanceID.ToString() })).Result;
 
-            dynamic result = task.Result.Value;
+            dynamic result = response.Result.Value;
             if (result == null)
                 return CreateAndRegisterButlerInstance();
 

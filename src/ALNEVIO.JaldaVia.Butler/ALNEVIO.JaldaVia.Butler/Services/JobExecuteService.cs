@@ -172,9 +172,9 @@ namespace PriroRia.Services
         }
 
 
-        private void SetJobStatus(int v, IJob job, Exception ex = null)
+        private void SetJobStatus(int statusID, IJob job, Exception ex = null)
         {
-            job.StatusID = v;
+            job.StatusID = statusID;
             job.ExecutionDate = DateTime.UtcNow;
             if (ex != null)
             {
