@@ -27,11 +27,6 @@ namespace ALNEVIO.JaldaVia.Framework.Scripting
             }
         }
 
-        private readonly string _script = "\r\n" + "import clr" + "\r\n" +
-            @"clr.AddReferenceByName('System.Windows, Version=5.0.5.0, Culture=neutral, PublicKeyToken=7cec85d7bea7798e')" + "\r\n" +
-        "from System.Windows import *" + "\r\n" +
-        "dir()" + "\r\n";
-
         public PythonHost()
         {
             if (_python == null)
